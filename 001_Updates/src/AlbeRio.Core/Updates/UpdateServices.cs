@@ -18,6 +18,34 @@ public sealed record ButlerCommandResult(int ExitCode, string StandardOutput, st
     public bool Succeeded => ExitCode is 0;
 }
 
+/// <summary>Describes one released build and its notes, as the update feed lists it.</summary>
+public sealed record GameReleaseNote(string Version, string Notes);
+
+/// <summary>Names the game, its update feed, its install folder, butler, and the player data that an update keeps.</summary>
+public sealed record GameUpdateRequest(
+    string GameId,
+    Uri FeedUri,
+    string InstallDirectory,
+    string ButlerPath,
+    IReadOnlyList<string> PreservePaths,
+    Func<bool> IsGameRunning);
+
+/// <summary>Result of <see cref="GameUpdateService.CheckAsync"/>.</summary>
+public sealed record UpdateCheckResult(
+    UpdateCheckStatus Status,
+    string? AvailableVersion,
+    string? ReleaseNotes,
+    IReadOnlyList<GameReleaseNote> ReleaseHistory,
+    string Message);
+
+/// <summary>Result of <see cref="GameUpdateService.UpdateAsync"/>.</summary>
+public sealed record UpdateResult(
+    UpdateStatus Status,
+    string? AvailableVersion,
+    string? ReleaseNotes,
+    IReadOnlyList<GameReleaseNote> ReleaseHistory,
+    string Message);
+
 internal sealed class UpdateFeed
 {
     [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; init; }
