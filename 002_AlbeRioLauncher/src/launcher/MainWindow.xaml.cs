@@ -857,7 +857,7 @@ public partial class MainWindow : Window
                 RecordGameRelease(game, result);
                 detail = result.Status switch
                 {
-                    UpdateCheckStatus.Current => $"Up to date as of {DateTime.Now:t}.",
+                    UpdateCheckStatus.UpToDate => $"Up to date as of {DateTime.Now:t}.",
                     UpdateCheckStatus.Failed => "Release check failed. " + result.Message,
                     _ => $"Release checked at {DateTime.Now:t}.",
                 };
