@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace AlbeRio.Core.Updates;
-#pragma warning disable CA1052
 
 /// <summary>Describes a verified payload applied to the installed game directory.</summary>
 public sealed record InstalledGameState(
@@ -108,4 +107,3 @@ internal sealed record LoadedFeed(
     long TargetSizeBytes,
     string ReleaseNotes,
     IReadOnlyList<GameReleaseNote> ReleaseHistory);
-#pragma warning restore CA1052
