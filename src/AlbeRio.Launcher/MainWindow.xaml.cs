@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.ComponentModel;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
@@ -11,9 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using AlbeRio.Core.Updates;
 using Velopack;
-using AlbeRio.Core;
-using Ellipse = System.Windows.Shapes.Ellipse;
-using Button = System.Windows.Controls.Button;
 
 namespace AlbeRio.Launcher;
 
@@ -518,12 +514,11 @@ public partial class MainWindow : Window
         var installed = currentVersion is not null;
         var feedConfigured = !string.IsNullOrWhiteSpace(selected.FeedUrl);
         availableReleases.TryGetValue(selected.Id, out var release);
-        var release_version = release.Version;
-        ShowReleaseNotes(GameNotesPanel, GameNotesHeading, GameNotesText, release_version, release.Notes);
+        ShowReleaseNotes(GameNotesPanel, GameNotesHeading, GameNotesText, release.Version, release.Notes);
         GameBuildHistory.Visibility = release.History is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
         GameBuildHistoryItems.ItemsSource = release.History;
-        var updateAvailable = installed && feedConfigured && release_version is not null &&
-                              release_version != currentVersion;
+        var updateAvailable = installed && feedConfigured && release.Version is not null &&
+                              release.Version != currentVersion;
         var actionsEnabled = !HasActiveOperation && !readingInstall && installIssue is null;
 
         PrimaryButton.Content = installed ? (selected.IsApplication ? "Open app" : "Play game") : "Install " + SelectedItemKind;
@@ -562,20 +557,20 @@ public partial class MainWindow : Window
                 : installIssue is not null
                     ? installIssue
                     : updateAvailable
-                        ? $"Installed {currentVersion}  ·  Available {release_version}"
+                        ? $"Installed {currentVersion}  ·  Available {release.Version}"
                         : installed
                             ? $"Installed version {currentVersion}"
                             : !feedConfigured
                         ? "This catalog entry has no download yet."
-                        : release_version is not null
-                            ? $"Available version {release_version}"
+                        : release.Version is not null
+                            ? $"Available version {release.Version}"
                         : HasLibrary
                             ? $"Install this {SelectedItemKind} in your library folder."
                             : "Choose an install location when you install.";
         }
 
         VersionText.Visibility = string.IsNullOrEmpty(VersionText.Text) ? Visibility.Collapsed : Visibility.Visible;
-        StatusLight.Fill = (System.Windows.Media.Brush)FindResource(actionsEnabled && (installed || feedConfigured) ? "Accent" : "Muted");
+        StatusLight.Fill = (Brush)FindResource(actionsEnabled && (installed || feedConfigured) ? "Accent" : "Muted");
         FolderLabel.Text = installed ? (selected.IsApplication ? "Application folder" : "Game folder") : "Library folder";
         FolderText.Text = installed ? InstallPath : HasLibrary ? settings.LibraryDirectory! : "No folder selected";
         FolderButton.Content = installed ? "Open folder" : HasLibrary ? "Change folder" : "Choose folder";
@@ -831,10 +826,10 @@ public partial class MainWindow : Window
 
         using var source = new CancellationTokenSource();
         operation = source;
-        var creatingLibrary = currentVersion is null;
+        var installing = currentVersion is null;
         var returnFocus = IsKeyboardFocusWithin;
         UpdateOperationControls();
-        StatusText.Text = checkOnly ? "Checking release…" : (creatingLibrary ? "Installing " + SelectedItemKind + "…" : "Updating " + SelectedItemKind + "…");
+        StatusText.Text = checkOnly ? "Checking release…" : (installing ? "Installing " + SelectedItemKind + "…" : "Updating " + SelectedItemKind + "…");
         VersionText.Text = "";
         VersionText.Visibility = Visibility.Collapsed;
         SetDetail(null);
@@ -926,7 +921,7 @@ public partial class MainWindow : Window
 
         if (returnFocus && IsActive && !IsKeyboardFocusWithin)
         {
-            (PrimaryButton.IsEnabled && PrimaryButton.IsVisible ? PrimaryButton : (UIElement)FolderButton).Focus();
+            (PrimaryButton.IsEnabled && PrimaryButton.IsVisible ? PrimaryButton : FolderButton).Focus();
         }
     }
 
@@ -934,9 +929,8 @@ public partial class MainWindow : Window
     {
         gameCheckGeneration++;
         var busy = HasActiveOperation;
-        var releaseControlsEnabled = !busy;
         SearchBox.IsEnabled = ClearSearch.IsEnabled = GameList.IsEnabled =
-            BrowseButton.IsEnabled = SettingsButton.IsEnabled = releaseControlsEnabled;
+            BrowseButton.IsEnabled = SettingsButton.IsEnabled = !busy;
         LibrarySections.IsEnabled = !busy;
         ViewGameButton.IsEnabled = !busy && selected is not null;
         LauncherUpdatesButton.IsEnabled = !busy;
